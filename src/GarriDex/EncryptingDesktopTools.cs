@@ -1,0 +1,299 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Windows.Forms;
+using GarriDex;
+using SBCustomCertStorage;
+using SBMessages;
+using SBWinCertStorage;
+using SBX509;
+
+#nullable disable
+namespace GarriDex;
+
+internal class EncryptingDesktopTools : BaseSigner
+{
+    public string _NO_CERTIFICATE_FOR_DECRYPTING_ = "Nu există certificatul pentru decriptare";
+
+    private const string _VALID_ = "Certificat valid";
+
+    private const string _INVALID_ = "Certificat invalid";
+
+    private int numberOfCertificatesForEncryption;
+
+    private byte[] currentFile;
+
+    private string filePathToEncryptedFile;
+
+    private List<TElX509Certificate> certificatesForEncryption = new List<TElX509Certificate>();
+
+    private int certificateForEncryption = -1;
+
+    internal int NumberOfCertificatesForEncryption => numberOfCertificatesForEncryption;
+
+    internal bool GetCertificatesForEncryption()
+    {
+        try
+        {
+            TElWinCertStorage tElWinCertStorage = new TElWinCertStorage();
+            tElWinCertStorage.ReadOnly = true;
+            tElWinCertStorage.SystemStores.Add("MY");
+            tElWinCertStorage.SystemStores.Add("OTHER");
+            numberOfCertificatesForEncryption = 0;
+            certificatesForEncryption.Clear();
+            for (int i = 0; i < tElWinCertStorage.Count; i++)
+            {
+                TElX509Certificate tElX509Certificate = tElWinCertStorage.get_Certificates(i);
+                if (tElX509Certificate.Extensions.KeyUsage.DataEncipherment && !tElX509Certificate.Extensions.KeyUsage.NonRepudiation && !(tElX509Certificate.ValidFrom > System.DateTime.Now) && !(tElX509Certificate.ValidTo < System.DateTime.Now))
+                {
+                    numberOfCertificatesForEncryption++;
+                    certificatesForEncryption.Add(tElX509Certificate);
+                }
+            }
+            return numberOfCertificatesForEncryption != 0;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    internal ArrayList CertificatesForEncryption(int index)
+    {
+        ArrayList arrayList = new ArrayList();
+        arrayList.Add(certificatesForEncryption[index].SubjectName.CommonName);
+        arrayList.Add(certificatesForEncryption[index].IssuerName.CommonName);
+        DateTime dateTime = Convert.ToDateTime(certificatesForEncryption[index].ValidTo.ToLocalTime());
+        arrayList.Add(dateTime.ToShortDateString());
+        return arrayList;
+    }
+
+    internal int CertificateForEncryption
+    {
+        get
+        {
+            return certificateForEncryption;
+        }
+        set
+        {
+            certificateForEncryption = value;
+        }
+    }
+
+    internal void CertificateInfo(int index)
+    {
+        FormViewCertificate formViewCertificate = new FormViewCertificate(certificatesForEncryption[index]);
+        formViewCertificate.Show();
+    }
+
+    internal void CertificateInfo(TElX509Certificate cert)
+    {
+        FormViewCertificate formViewCertificate = new FormViewCertificate(cert);
+        formViewCertificate.Show();
+    }
+
+    internal int ReadFileForEncrypting(string path)
+    {
+        if (new FileInfo(path).Length == 0L)
+        {
+            MessageBox.Show("Fisierul selectat are marime 0");
+            return -1;
+        }
+        try
+        {
+            filePathToEncryptedFile = path;
+            currentFile = File.ReadAllBytes(path);
+        }
+        catch
+        {
+            return -1;
+        }
+        return currentFile.Length;
+    }
+
+    private int WriteEncryptedFile(string path, byte[] signedFile)
+    {
+        try
+        {
+            File.WriteAllBytes(path, signedFile);
+        }
+        catch
+        {
+            return -1;
+        }
+        return currentFile.Length;
+    }
+
+    internal bool WriteUnencryptedFile(string path)
+    {
+        try
+        {
+            File.WriteAllBytes(path, DecryptFile());
+        }
+        catch
+        {
+            return false;
+        }
+        return true;
+    }
+
+    internal bool EncryptFile(string inputFile, int indexCertificate, string pathToSignedFile, string algoritm)
+    {
+        try
+        {
+            TElMessageEncryptor tElMessageEncryptor = new TElMessageEncryptor();
+            TElMemoryCertStorage tElMemoryCertStorage = new TElMemoryCertStorage();
+            _ = certificatesForEncryption[indexCertificate];
+            TElWinCertStorage tElWinCertStorage = new TElWinCertStorage();
+            tElWinCertStorage.ReadOnly = true;
+            tElWinCertStorage.SystemStores.BeginUpdate();
+            try
+            {
+                try
+                {
+                    tElWinCertStorage.SystemStores.Add("ROOT");
+                    tElWinCertStorage.SystemStores.Add("CA");
+                }
+                catch (System.Exception)
+                {
+                    return false;
+                }
+            }
+            finally
+            {
+                tElWinCertStorage.SystemStores.EndUpdate();
+            }
+            TElX509Certificate certificate = certificatesForEncryption[indexCertificate];
+            while (true)
+            {
+                int issuerCertificate = tElWinCertStorage.GetIssuerCertificate(certificate);
+                if (issuerCertificate == -1)
+                {
+                    break;
+                }
+                certificate = tElWinCertStorage.get_Certificates(issuerCertificate);
+                tElMemoryCertStorage.Add(certificate, true);
+            }
+            tElMessageEncryptor.CertStorage = tElMemoryCertStorage;
+            tElMessageEncryptor.Algorithm = algoritm switch
+            {
+                "DES" => 28674, 
+                "3DES" => 28675, 
+                _ => 28679, 
+            };
+            using FileStream inputStream = File.Open(inputFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using FileStream outputStream = File.Open(pathToSignedFile, FileMode.Create, FileAccess.Write, FileShare.None);
+            tElMessageEncryptor.Encrypt(inputStream, outputStream, 0L);
+        }
+        catch
+        {
+            return false;
+        }
+        return true;
+    }
+
+    private X509Certificate2 CertificateExistsForDecrypting(string serialNumber)
+    {
+        X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        x509Store.Open(OpenFlags.ReadOnly);
+        X509Certificate2Collection x509Certificate2Collection = x509Store.Certificates.Find(X509FindType.FindByIssuerName, "", false);
+        x509Store.Close();
+        for (int i = 0; i < x509Certificate2Collection.Count; i++)
+        {
+            if (x509Certificate2Collection[i].SerialNumber == serialNumber && x509Certificate2Collection[i].HasPrivateKey)
+            {
+                return x509Certificate2Collection[i];
+            }
+        }
+        return null;
+    }
+
+    private byte[] DecryptFile()
+    {
+        try
+        {
+            EnvelopedCms envelopedCms = new EnvelopedCms();
+            envelopedCms.Decode(currentFile);
+            envelopedCms.Decrypt(envelopedCms.RecipientInfos[0]);
+            return envelopedCms.ContentInfo.Content;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    internal ArrayList IsEncryptedFile()
+    {
+        ArrayList arrayList = new ArrayList();
+        try
+        {
+            EnvelopedCms envelopedCms = new EnvelopedCms();
+            envelopedCms.Decode(currentFile);
+            X509Certificate2 x509Certificate = CertificateExistsForDecrypting(((X509IssuerSerial)envelopedCms.RecipientInfos[0].RecipientIdentifier.Value).SerialNumber);
+            if (x509Certificate == null)
+            {
+                arrayList.Add(_NO_CERTIFICATE_FOR_DECRYPTING_);
+                return arrayList;
+            }
+            arrayList.Add(x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true));
+            arrayList.Add(x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
+            int num = IsValid(x509Certificate);
+            if (num == 0)
+            {
+                arrayList.Add("Certificat invalid");
+            }
+            else if (num == 1)
+            {
+                arrayList.Add("Certificat valid");
+            }
+            else
+            {
+                arrayList.Add(_NEVERIFICAT_);
+                MessageBox.Show("Fisier CRL indisponibil sau de la alta autoritate");
+            }
+            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filePathToEncryptedFile);
+            try
+            {
+                foreach (CryptographicAttributeObject unprotectedAttribute in envelopedCms.UnprotectedAttributes)
+                {
+                    if (unprotectedAttribute.Values[0].GetType().ToString().Contains("Pkcs.Pkcs9SigningTime"))
+                    {
+                        Pkcs9SigningTime pkcs9SigningTime = new Pkcs9SigningTime(unprotectedAttribute.Values[0].RawData);
+                        arrayList.Insert(3, pkcs9SigningTime.SigningTime.ToString());
+                    }
+                }
+            }
+            catch
+            {
+            }
+            try
+            {
+                foreach (CryptographicAttributeObject unprotectedAttribute2 in envelopedCms.UnprotectedAttributes)
+                {
+                    if (unprotectedAttribute2.Values[0].GetType().ToString().Contains("Pkcs.Pkcs9DocumentName"))
+                    {
+                        fileNameWithoutExtension = new UnicodeEncoding().GetString(unprotectedAttribute2.Values[0].RawData).Substring(1);
+                    }
+                }
+                arrayList.Add(envelopedCms.ContentEncryptionAlgorithm.Oid.FriendlyName.ToUpper() + " " + envelopedCms.ContentEncryptionAlgorithm.KeyLength.ToString() + "biti");
+                arrayList.Add(fileNameWithoutExtension);
+                arrayList.Add(x509Certificate);
+            }
+            catch
+            {
+            }
+            return arrayList;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+}

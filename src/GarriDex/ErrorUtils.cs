@@ -1,0 +1,13 @@
+using System;
+using System.Windows.Forms;
+
+#nullable disable
+namespace GarriDex;
+
+internal class ErrorUtils
+{
+    public static void ShowFatalError(Exception ex)
+    {
+        MessageBox.Show(" A intervenit o eroare." + ex.Message + "\n" + ex.StackTrace, "Eroare", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+    }
+}
