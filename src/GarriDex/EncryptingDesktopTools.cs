@@ -149,7 +149,7 @@ internal class EncryptingDesktopTools : BaseSigner
         {
             TElMessageEncryptor tElMessageEncryptor = new TElMessageEncryptor();
             TElMemoryCertStorage tElMemoryCertStorage = new TElMemoryCertStorage();
-            _ = certificatesForEncryption[indexCertificate];
+            tElMemoryCertStorage.Add(certificatesForEncryption[indexCertificate], true);
             TElWinCertStorage tElWinCertStorage = new TElWinCertStorage();
             tElWinCertStorage.ReadOnly = true;
             tElWinCertStorage.SystemStores.BeginUpdate();
@@ -220,7 +220,7 @@ internal class EncryptingDesktopTools : BaseSigner
         {
             EnvelopedCms envelopedCms = new EnvelopedCms();
             envelopedCms.Decode(currentFile);
-            envelopedCms.Decrypt(envelopedCms.RecipientInfos[0]);
+            envelopedCms.Decrypt(envelopedCms.RecipientInfos[0], new X509Certificate2Collection(CertificateExistsForDecrypting(((X509IssuerSerial)envelopedCms.RecipientInfos[0].RecipientIdentifier.Value).SerialNumber)));
             return envelopedCms.ContentInfo.Content;
         }
         catch

@@ -1,4 +1,3 @@
-using SecureBlackbox.PKI;
 using System;
 using System.Security.Cryptography;
 
@@ -38,7 +37,7 @@ namespace JalroBex
                 case AlgRsaSha512:
                     return "RSA digital signature with SHA-512 digest";
                 case AlgDsaSha256:
-                    return "DSA digital signature with SHA1 digest";
+                    return "DSA digital signature with SHA-256 digest";
                 case AlgRsaPss:
                     return "RSA-PSS digital signature";
                 default:
