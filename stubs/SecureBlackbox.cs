@@ -74,7 +74,7 @@ namespace SBConstants
 {
     public static class __Global
     {
-        public const int SB_ALGORITHM_DGST_SHA256 = 0x7101;
+        public const int SB_ALGORITHM_DGST_SHA256 = 256;
     }
 }
 

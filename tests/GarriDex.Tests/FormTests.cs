@@ -18,6 +18,24 @@ namespace GarriDex.Tests
         }
 
         [Fact]
+        public void WithoutAFileTheWindowWaitsForOne()
+        {
+            using var form = new FormDesktopCryptographicOperations();
+
+            Assert.Equal("GarriDex varianta Lite", form.Text);
+            Assert.Empty(Rows(form, "listViewItems"));
+        }
+
+        [Fact]
+        public void MissingFileFailsForTheErrorWindow()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+
+            Assert.Throws<FileNotFoundException>(() => new FormDesktopCryptographicOperations(missing, "sign"));
+            Assert.Throws<FileNotFoundException>(() => new FormDesktopCryptographicOperations(missing + ".p7m", "verify"));
+        }
+
+        [Fact]
         public void VerifyListsTheSignatures()
         {
             string file = TestFiles.NewFile("contract.txt", TestFiles.Content);
