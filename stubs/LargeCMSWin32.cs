@@ -1,6 +1,7 @@
 // Stand-in for the Windows CryptoAPI streaming message calls (crypt32: CryptMsgOpenToEncode,
 // CryptMsgOpenToDecode, CryptMsgUpdate, CryptMsgGetParam, CryptMsgControl) that LargeCMS wraps.
 // They don't exist here; EnvelopedCms does the work on the whole message at once.
+// Mono's EnvelopedCms has no RC4, so a message asked for with RC4 (1.2.840.113549.3.4) is refused.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

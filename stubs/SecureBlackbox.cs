@@ -338,14 +338,10 @@ namespace SBWinCertStorage
         public int Count => certificates.Count;
         public TElX509Certificate get_Certificates(int index) => certificates[index];
 
-        /// <summary>The index of the certificate that issued this one; -1 for none or a self-signed one.</summary>
+        /// <summary>The index of the certificate whose subject is this one's issuer (a self-signed one's own); -1 for none.</summary>
         public int GetIssuerCertificate(TElX509Certificate certificate)
         {
             X509Certificate2 child = certificate.ToX509Certificate2(false);
-            if (SBStrUtils.__Global.SameBytes(child.SubjectName.RawData, child.IssuerName.RawData))
-            {
-                return -1;
-            }
             return certificates.FindIndex(c => SBStrUtils.__Global.SameBytes(c.ToX509Certificate2(false).SubjectName.RawData, child.IssuerName.RawData));
         }
     }

@@ -173,7 +173,7 @@ internal class EncryptingDesktopTools : BaseSigner
             while (true)
             {
                 int issuerCertificate = tElWinCertStorage.GetIssuerCertificate(certificate);
-                if (issuerCertificate == -1)
+                if (issuerCertificate == -1 || tElWinCertStorage.get_Certificates(issuerCertificate) == certificate)
                 {
                     break;
                 }

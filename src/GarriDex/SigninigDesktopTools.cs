@@ -222,7 +222,7 @@ namespace GarriDex {
                 return -1;
             }
 
-            return currentFile.Length;
+            return currentFile?.Length ?? -1;
         }
 
         /// <summary>
@@ -278,8 +278,8 @@ namespace GarriDex {
             }
             finally
             {
-                s.Close();
-                fs.Close();
+                s?.Close();
+                fs?.Close();
             }
 
         }
@@ -401,11 +401,12 @@ namespace GarriDex {
             // prepare the exta certificates from windows certificate store
             var current = signingCertificate;
             // Walks up the issuers and adds each one, so the chain found in ROOT and CA is stored
-            // in the message. The walk stops when no issuer is found.
+            // in the message. The walk stops when no issuer is found, or at a self-signed root,
+            // which is found as its own issuer.
             while ((true))
             {
                 int index = sysStore.GetIssuerCertificate(current);
-                if (index == -1)
+                if (index == -1 || sysStore.get_Certificates(index) == current)
                 {
                     break;
                 }
@@ -429,6 +430,7 @@ namespace GarriDex {
             cms.CertStorage = storage;
 
             String tempFileName = Path.GetTempFileName();
+            FileStream originalFile = null;
             try
             {
                 using (FileStream fs = File.Open(nameOfFile, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -443,7 +445,7 @@ namespace GarriDex {
                         if (cms.Detached)
                         {
                             DiskLogger.Log("Sign - is detached");
-                            var originalFile = SelectOriginalFile(nameOfFile);
+                            originalFile = SelectOriginalFile(nameOfFile);
                             if (originalFile == null)
                             {
                                 DiskLogger.LogError("Sign - can't find original file data");
@@ -496,6 +498,7 @@ namespace GarriDex {
             }
             finally
             {
+                originalFile?.Close();
                 File.Delete(tempFileName);
             }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text;
 
@@ -12,7 +13,7 @@ namespace GarriDex
         public static string ByteArrayToString(byte[] arr)
         {
             if (arr == null) return string.Empty;
-            var sb = new StringBuilder((arr.Length * 2) + (arr.Length - 1));//know buffer length to avoid unnecessary reallocations
+            var sb = new StringBuilder((arr.Length * 2) + Math.Max(arr.Length - 1, 0));//know buffer length to avoid unnecessary reallocations
             for (int i = 0; i < arr.Length; i++)
             {
                 sb.Append(arr[i].ToString("D2"));

@@ -79,7 +79,7 @@ namespace LargeCMS
                     throw new Exception("EncryptAndEncode error: Unsupported algorithm");
                 m_callbackFile = encodedFile;
 
-                encInfo = Win32.CreateEnvelopedEncodeInfo(recipients, "1.2.840.113549.3.7");
+                encInfo = Win32.CreateEnvelopedEncodeInfo(recipients, algorithm);
                 strInfo = Win32.CreateStreamInfo((int)(dataFile.Length), new Win32.StreamOutputCallbackDelegate(StreamOutputCallback));
 
                 //Open the message for encoding

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GarriDex.Tests
@@ -11,7 +13,9 @@ namespace GarriDex.Tests
             EncryptingDesktopTools tools = new EncryptingDesktopTools();
             Assert.True(tools.GetCertificatesForEncryption());
             int index = TestFiles.IndexOf(tools.CertificatesForEncryption, tools.NumberOfCertificatesForEncryption, recipient);
-            Assert.True(tools.EncryptFile(file, index, file + ".p7m", algorithm));
+            // A chain ending in a root that is its own issuer must not keep encrypting from ending.
+            var encrypting = Task.Run(() => tools.EncryptFile(file, index, file + ".p7m", algorithm));
+            Assert.True(encrypting.Wait(TimeSpan.FromMinutes(1)) && encrypting.Result);
             return file + ".p7m";
         }
 

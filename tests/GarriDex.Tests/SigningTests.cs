@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using SBX509;
 using Xunit;
 
@@ -14,7 +15,9 @@ namespace GarriDex.Tests
             Assert.True(tools.GetCertificatesForSigning());
             int index = TestFiles.IndexOf(tools.CertificatesForSigning, tools.NumberOfCertificatesForSigning, signer);
             string signedFile = file + ".p7m";
-            Assert.True(tools.SignFile(file, index, signedFile));
+            // A chain ending in a root that is its own issuer must not keep signing from ending.
+            var signing = Task.Run(() => tools.SignFile(file, index, signedFile));
+            Assert.True(signing.Wait(TimeSpan.FromMinutes(1)) && signing.Result);
             return signedFile;
         }
 
