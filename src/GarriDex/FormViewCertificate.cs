@@ -58,7 +58,7 @@ namespace GarriDex
         private void ShowCertificateProperties(SBX509.TElX509Certificate certificate)
         {
 
-            System.Windows.Forms.ListViewItem listviewitem = new System.Windows.Forms.ListViewItem();
+            System.Windows.Forms.ListViewItem listviewitem;
 
             // "-" appears as the e-mail value when the subject has no address and the first
             // subject alternative name is not an RFC 822 name. Only the first alternative name
@@ -72,9 +72,9 @@ namespace GarriDex
 
             // These are the standard X.520 attribute OIDs for title, organization and
             // organizational unit. The title is shown on the "Funcţia" row.
-            String title = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID("2.5.4.12"));
-            String orgName = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID("2.5.4.10"));
-            String orgUnit = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID("2.5.4.11"));
+            String title = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID(OIDs.X509.RDN.T));
+            String orgName = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID(OIDs.X509.RDN.O));
+            String orgUnit = certificate.SubjectRDN.GetStringValuesByOID(SBStrUtils.__Global.StrToOID(OIDs.X509.RDN.OU));
 
             listviewitem = this.listViewCertificateProperties.Items.Add("Certificat emis de:");
             listviewitem.SubItems.Add(certificate.IssuerName.CommonName);
