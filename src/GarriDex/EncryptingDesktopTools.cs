@@ -8,13 +8,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Windows.Forms;
-using GarriDex;
 using SBCustomCertStorage;
 using SBMessages;
 using SBWinCertStorage;
 using SBX509;
 
-#nullable disable
 namespace GarriDex;
 
 internal class EncryptingDesktopTools : BaseSigner
@@ -41,19 +39,19 @@ internal class EncryptingDesktopTools : BaseSigner
     {
         try
         {
-            TElWinCertStorage tElWinCertStorage = new TElWinCertStorage();
-            tElWinCertStorage.ReadOnly = true;
-            tElWinCertStorage.SystemStores.Add("MY");
-            tElWinCertStorage.SystemStores.Add("OTHER");
+            TElWinCertStorage elWinCertStorage = new TElWinCertStorage();
+            elWinCertStorage.ReadOnly = true;
+            elWinCertStorage.SystemStores.Add("MY");
+            elWinCertStorage.SystemStores.Add("OTHER");
             numberOfCertificatesForEncryption = 0;
             certificatesForEncryption.Clear();
-            for (int i = 0; i < tElWinCertStorage.Count; i++)
+            for (int i = 0; i < elWinCertStorage.Count; i++)
             {
-                TElX509Certificate tElX509Certificate = tElWinCertStorage.get_Certificates(i);
-                if (tElX509Certificate.Extensions.KeyUsage.DataEncipherment && !tElX509Certificate.Extensions.KeyUsage.NonRepudiation && !(tElX509Certificate.ValidFrom > System.DateTime.Now) && !(tElX509Certificate.ValidTo < System.DateTime.Now))
+                TElX509Certificate element = elWinCertStorage.get_Certificates(i);
+                if (element.Extensions.KeyUsage.DataEncipherment && !element.Extensions.KeyUsage.NonRepudiation && !(element.ValidFrom > DateTime.Now) && !(element.ValidTo < DateTime.Now))
                 {
                     numberOfCertificatesForEncryption++;
-                    certificatesForEncryption.Add(tElX509Certificate);
+                    certificatesForEncryption.Add(element);
                 }
             }
             return numberOfCertificatesForEncryption != 0;
@@ -69,8 +67,7 @@ internal class EncryptingDesktopTools : BaseSigner
         ArrayList arrayList = new ArrayList();
         arrayList.Add(certificatesForEncryption[index].SubjectName.CommonName);
         arrayList.Add(certificatesForEncryption[index].IssuerName.CommonName);
-        DateTime dateTime = Convert.ToDateTime(certificatesForEncryption[index].ValidTo.ToLocalTime());
-        arrayList.Add(dateTime.ToShortDateString());
+        arrayList.Add(certificatesForEncryption[index].ValidTo.ToLocalTime().ToShortDateString());
         return arrayList;
     }
 
@@ -117,11 +114,11 @@ internal class EncryptingDesktopTools : BaseSigner
         return currentFile.Length;
     }
 
-    private int WriteEncryptedFile(string path, byte[] signedFile)
+    private int WriteEncryptedFile(string path, byte[] encryptedFile)
     {
         try
         {
-            File.WriteAllBytes(path, signedFile);
+            File.WriteAllBytes(path, encryptedFile);
         }
         catch
         {
@@ -143,53 +140,50 @@ internal class EncryptingDesktopTools : BaseSigner
         return true;
     }
 
-    internal bool EncryptFile(string inputFile, int indexCertificate, string pathToSignedFile, string algoritm)
+    internal bool EncryptFile(string inputFile, int indexCertificate, string pathToEncryptedFile, string algoritm)
     {
         try
         {
-            TElMessageEncryptor tElMessageEncryptor = new TElMessageEncryptor();
-            TElMemoryCertStorage tElMemoryCertStorage = new TElMemoryCertStorage();
-            tElMemoryCertStorage.Add(certificatesForEncryption[indexCertificate], true);
-            TElWinCertStorage tElWinCertStorage = new TElWinCertStorage();
-            tElWinCertStorage.ReadOnly = true;
-            tElWinCertStorage.SystemStores.BeginUpdate();
+            TElMessageEncryptor encryptor = new TElMessageEncryptor();
+            TElMemoryCertStorage storage = new TElMemoryCertStorage();
+            storage.Add(certificatesForEncryption[indexCertificate], true);
+            TElWinCertStorage sysStore = new TElWinCertStorage();
+            sysStore.ReadOnly = true;
+            sysStore.SystemStores.BeginUpdate();
             try
             {
-                try
-                {
-                    tElWinCertStorage.SystemStores.Add("ROOT");
-                    tElWinCertStorage.SystemStores.Add("CA");
-                }
-                catch (System.Exception)
-                {
-                    return false;
-                }
+                sysStore.SystemStores.Add("ROOT");
+                sysStore.SystemStores.Add("CA");
+            }
+            catch (Exception)
+            {
+                return false;
             }
             finally
             {
-                tElWinCertStorage.SystemStores.EndUpdate();
+                sysStore.SystemStores.EndUpdate();
             }
             TElX509Certificate certificate = certificatesForEncryption[indexCertificate];
             while (true)
             {
-                int issuerCertificate = tElWinCertStorage.GetIssuerCertificate(certificate);
-                if (issuerCertificate == -1 || tElWinCertStorage.get_Certificates(issuerCertificate) == certificate)
+                int issuerIndex = sysStore.GetIssuerCertificate(certificate);
+                if (issuerIndex == -1 || sysStore.get_Certificates(issuerIndex) == certificate)
                 {
                     break;
                 }
-                certificate = tElWinCertStorage.get_Certificates(issuerCertificate);
-                tElMemoryCertStorage.Add(certificate, true);
+                certificate = sysStore.get_Certificates(issuerIndex);
+                storage.Add(certificate, true);
             }
-            tElMessageEncryptor.CertStorage = tElMemoryCertStorage;
-            tElMessageEncryptor.Algorithm = algoritm switch
+            encryptor.CertStorage = storage;
+            encryptor.Algorithm = algoritm switch
             {
                 "DES" => 28674, 
                 "3DES" => 28675, 
                 _ => 28679, 
             };
             using FileStream inputStream = File.Open(inputFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-            using FileStream outputStream = File.Open(pathToSignedFile, FileMode.Create, FileAccess.Write, FileShare.None);
-            tElMessageEncryptor.Encrypt(inputStream, outputStream, 0L);
+            using FileStream outputStream = File.Open(pathToEncryptedFile, FileMode.Create, FileAccess.Write, FileShare.None);
+            encryptor.Encrypt(inputStream, outputStream, 0L);
         }
         catch
         {
@@ -244,14 +238,14 @@ internal class EncryptingDesktopTools : BaseSigner
             }
             arrayList.Add(x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true));
             arrayList.Add(x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
-            int num = IsValid(x509Certificate);
-            if (num == 0)
+            int certificateState = IsValid(x509Certificate);
+            if (certificateState == CertificateStatus.INVALID)
             {
-                arrayList.Add("Certificat invalid");
+                arrayList.Add(_INVALID_);
             }
-            else if (num == 1)
+            else if (certificateState == CertificateStatus.VALID)
             {
-                arrayList.Add("Certificat valid");
+                arrayList.Add(_VALID_);
             }
             else
             {
@@ -275,11 +269,11 @@ internal class EncryptingDesktopTools : BaseSigner
             }
             try
             {
-                foreach (CryptographicAttributeObject unprotectedAttribute2 in envelopedCms.UnprotectedAttributes)
+                foreach (CryptographicAttributeObject unprotectedAttribute in envelopedCms.UnprotectedAttributes)
                 {
-                    if (unprotectedAttribute2.Values[0].GetType().ToString().Contains("Pkcs.Pkcs9DocumentName"))
+                    if (unprotectedAttribute.Values[0].GetType().ToString().Contains("Pkcs.Pkcs9DocumentName"))
                     {
-                        fileNameWithoutExtension = new UnicodeEncoding().GetString(unprotectedAttribute2.Values[0].RawData).Substring(1);
+                        fileNameWithoutExtension = new UnicodeEncoding().GetString(unprotectedAttribute.Values[0].RawData).Substring(1);
                     }
                 }
                 arrayList.Add(envelopedCms.ContentEncryptionAlgorithm.Oid.FriendlyName.ToUpper() + " " + envelopedCms.ContentEncryptionAlgorithm.KeyLength.ToString() + "biti");
