@@ -232,16 +232,14 @@ namespace GarriDex {
         public byte[] ReadLargeFile(string path)
         {
             FileStream fs = null;
-            Stream s = null;
 
             try
             {
                 fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-                s = fs;
                 byte[] buf = new byte[32 * 1024];
                 int total = 0;
                 int read;
-                while ((read = s.Read(buf, total, buf.Length - total)) > 0)
+                while ((read = fs.Read(buf, total, buf.Length - total)) > 0)
                 {
                     total += read;
 
@@ -251,7 +249,7 @@ namespace GarriDex {
                     // total becomes 32769.
                     if (total == buf.Length)
                     {
-                        int b = s.ReadByte();
+                        int b = fs.ReadByte();
                         if (b == -1)
                         {
                             return buf;
@@ -278,7 +276,6 @@ namespace GarriDex {
             }
             finally
             {
-                s?.Close();
                 fs?.Close();
             }
 
@@ -398,12 +395,12 @@ namespace GarriDex {
                 sysStore.SystemStores.EndUpdate();
             }
 
-            // prepare the exta certificates from windows certificate store
+            // prepare the extra certificates from windows certificate store
             var current = signingCertificate;
             // Walks up the issuers and adds each one, so the chain found in ROOT and CA is stored
             // in the message. The walk stops when no issuer is found, or at a self-signed root,
             // which is found as its own issuer.
-            while ((true))
+            while (true)
             {
                 int index = sysStore.GetIssuerCertificate(current);
                 if (index == -1 || sysStore.get_Certificates(index) == current)
@@ -469,13 +466,13 @@ namespace GarriDex {
                     // addressed by the returned index.
                     int signature = cms.AddSignature();
                     DiskLogger.Log(String.Format("Sign - adding new signature #{0}", signature));
-                    var signatureO = cms.get_Signatures(signature);
-                    signatureO.SigningOptions |= 16;
-                    signatureO.DigestAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA256;
-                    signatureO.SigningTime = DateTime.Now;
+                    var newSignature = cms.get_Signatures(signature);
+                    newSignature.SigningOptions |= 16;
+                    newSignature.DigestAlgorithm = SBConstants.__Global.SB_ALGORITHM_DGST_SHA256;
+                    newSignature.SigningTime = DateTime.Now;
                     cms.CertStorage.Add(signingCertificate, true);
 
-                    signatureO.Sign(signingCertificate, null);
+                    newSignature.Sign(signingCertificate, null);
 
 
                     // Output goes to a temporary file first, and the destination is overwritten
@@ -512,11 +509,9 @@ namespace GarriDex {
         /// <returns></returns>
         internal ArrayList[] IsSignedFile(string filePath)
         {
-            ArrayList[] returns = null;
-
             List<CertificateData> contents = BaseSigner.ValidateSignedFile(filePath, true);
 
-            returns = new ArrayList[contents.Count];
+            ArrayList[] returns = new ArrayList[contents.Count];
 
             int i = 0;
             foreach (CertificateData content in contents)
