@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 
-#nullable disable
 namespace GarriDex;
 
 internal class ErrorUtils

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Windows.Forms;
 
@@ -22,12 +21,9 @@ namespace GarriDex
 
             try
             {
-                ArrayList Parametrii = new ArrayList();
-
                 for (int i = 0; i < args.Length; i++)
                 {
                     DiskLogger.Log("Paramter: " + args[i]);
-                    Parametrii.Add(args[i]);
                 }
 
                 
